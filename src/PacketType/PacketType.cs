@@ -46,6 +46,49 @@ namespace NetworkLibrary.PacketType
         }
     }
 
+    public class PByte : PrimitiveType
+    {
+        public byte n;
+
+        public PByte()
+        {
+            this.n = 0;
+        }
+
+        public PByte(byte ni)
+        {
+            this.n = ni;
+        }
+
+        public override void ToBytes(byte[] buff, ref int pointer)
+        {
+            if (buff.Length >= pointer + 1)
+                buff[pointer] = n;
+
+            pointer++;
+        }
+
+        public override void ToType(byte[] buff, ref int pointer)
+        {
+            if (buff.Length >= pointer + 1)
+                n = buff[pointer];
+
+            pointer++;
+        }
+
+        public override int GetSize()
+        {
+            return 1;
+        }
+
+        public override void Assign(PrimitiveType value)
+        {
+            PByte n = value as PByte;
+
+            this.n = n.n;
+        }
+    }
+
     public class PUInteger : PrimitiveType
     {
         public uint n;

@@ -1,0 +1,129 @@
+using System;
+using NetworkLibrary;
+using NetworkLibrary.Login;
+using NetworkLibrary.PacketType;
+using Xunit;
+
+namespace NetworkLibrary.Tests
+{
+	public class PacketTests
+	{
+		LoginPacket util = new LoginPacket();
+
+		// Connection hands ConvertToPacket the bytes after the 2-byte length.
+		Packet.PKS_PACKET RoundTrip(Packet packetUtil, Packet.PKS_PACKET packet)
+		{
+			byte[] buff = packetUtil.ConvertToByteBuff(packet);
+			Assert.Equal(buff.Length - 2, Util.ByteArrToShort(buff, 0));
+			return packetUtil.ConvertToPacket(buff[2..]);
+		}
+
+		[Fact]
+		public void LoginRequestRoundTrips()
+		{
+			var req = new LoginPacket.PKS_CS_REQ_LOGIN();
+			req.id.str = "alice";
+			req.pw.str = "비밀번호";
+			req.devid.str = "device-1";
+
+			var back = Assert.IsType<LoginPacket.PKS_CS_REQ_LOGIN>(RoundTrip(util, req));
+			Assert.Equal("alice", back.id.str);
+			Assert.Equal("비밀번호", back.pw.str);
+			Assert.Equal("device-1", back.devid.str);
+		}
+
+		[Fact]
+		public void FriendsReplyRoundTripsAllTwentySlots()
+		{
+			var reply = new LoginPacket.PKS_SC_REQ_FRIENDS_WITH_FACEBOOK();
+			for (int i = 0; i < 10; i++)
+			{
+				reply.valid[i].n = (byte)(i % 2);
+				reply.id[i].str = "friend" + i;
+			}
+
+			var back = Assert.IsType<LoginPacket.PKS_SC_REQ_FRIENDS_WITH_FACEBOOK>(RoundTrip(util, reply));
+			for (int i = 0; i < 10; i++)
+			{
+				Assert.Equal((byte)(i % 2), back.valid[i].n);
+				Assert.Equal("friend" + i, back.id[i].str);
+			}
+		}
+
+		[Fact]
+		public void GetObjectMapsCodesToClasses()
+		{
+			Assert.IsType<LoginPacket.PKS_SC_EXIST_FACEBOOK>(util.GetObject(0, 13, 1));
+			Assert.Null(util.GetObject(0, 18, 1));
+			Assert.Null(util.GetObject(1, 0, 1));
+		}
+
+		[Fact]
+		public void ShortBufferGivesNull()
+		{
+			Assert.Null(util.ConvertToPacket(new byte[13]));
+		}
+
+		class AllFields : Packet.PKS_PACKET
+		{
+			public PBool b = new PBool();
+			public PUInteger ui = new PUInteger();
+			public PFloat f = new PFloat();
+			public PLong l = new PLong();
+			public PULong ul = new PULong();
+			public PDateTime time = new PDateTime();
+			public PLongString lstr = new PLongString();
+			public PByteArray bytes = new PByteArray();
+			public PByteArray empty = new PByteArray();
+			public PSByteArray sbytes = new PSByteArray();
+			public PGuid guid = new PGuid();
+			public PArray<PString> names = new PArray<PString>();
+
+			public AllFields() : base(7, 1)
+			{
+				fields = new PrimitiveType[] { b, ui, f, l, ul, time, lstr, bytes, empty, sbytes, guid, names };
+			}
+		}
+
+		// 호출자가 자기 메시지 집합을 선언하는 방식 그대로
+		class AllFieldsPacket : Packet
+		{
+			public override object GetObject(int sup, int sub, int packetVersion)
+			{
+				return sup == 7 ? new AllFields() : null;
+			}
+		}
+
+		[Fact]
+		public void EveryFieldClassRoundTrips()
+		{
+			var sent = new AllFields();
+			sent.b.b = true;
+			sent.ui.n = uint.MaxValue;
+			sent.f.f = 1.5f;
+			sent.l.n = long.MinValue;
+			sent.ul.n = ulong.MaxValue;
+			sent.time.time = new DateTime(2026, 12, 18, 9, 40, 4, DateTimeKind.Utc);
+			sent.lstr.str = "긴 문자열";
+			sent.bytes.bytes = new byte[] { 1, 2, 255 };
+			sent.empty.bytes = new byte[0];
+			sent.sbytes.sbytes = new sbyte[] { -1, 0, 127 };
+			sent.guid.guid = Guid.NewGuid();
+			sent.names.array = new[] { new PString("a"), new PString("bc") };
+
+			var back = Assert.IsType<AllFields>(RoundTrip(new AllFieldsPacket(), sent));
+			Assert.True(back.b.b);
+			Assert.Equal(uint.MaxValue, back.ui.n);
+			Assert.Equal(1.5f, back.f.f);
+			Assert.Equal(long.MinValue, back.l.n);
+			Assert.Equal(ulong.MaxValue, back.ul.n);
+			Assert.Equal(sent.time.time, back.time.time);
+			Assert.Equal("긴 문자열", back.lstr.str);
+			Assert.Equal(new byte[] { 1, 2, 255 }, back.bytes.bytes);
+			Assert.Null(back.empty.bytes);
+			Assert.Equal(new sbyte[] { -1, 0, 127 }, back.sbytes.sbytes);
+			Assert.Equal(sent.guid.guid, back.guid.guid);
+			Assert.Equal(new[] { "a", "bc" }, Array.ConvertAll(back.names.array, s => s.str));
+		}
+	}
+}
