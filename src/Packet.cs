@@ -45,7 +45,7 @@ namespace NetworkLibrary
 
         public PKS_PACKET ConvertToPacket(byte[] buff, int offset)
         {
-            if (buff.Length + offset < 14)
+            if (buff.Length - offset < 14)
             { return null; }
 
             int sup = Util.ByteArrToInt(buff, offset);
@@ -209,7 +209,7 @@ namespace NetworkLibrary
                 {
                     for (int i = 0; i < packet.fields.Length; i++)
                     {
-                        fields[i] = packet.fields[i];
+                        fields[i].Assign(packet.fields[i]);
                     }
                 }
 

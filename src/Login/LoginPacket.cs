@@ -553,6 +553,12 @@ namespace NetworkLibrary.Login
 			return null;
 	
 		}
+
+		// 최신 패킷 클래스는 GetObject의 것과 같다.
+		override public object GetLastObject( int supi, int subi )
+		{
+			return GetObject( supi, subi, PKS_PACKET.GetPacketStructureVersion() );
+		}
 	}	
 
 }

@@ -64,6 +64,42 @@ namespace NetworkLibrary.Tests
 			Assert.Null(util.ConvertToPacket(new byte[13]));
 		}
 
+		[Fact]
+		public void OffsetOverloadReadsAfterTheOffset()
+		{
+			var req = new LoginPacket.PKS_CS_REQ_LOGIN();
+			req.id.str = "alice";
+
+			var back = Assert.IsType<LoginPacket.PKS_CS_REQ_LOGIN>(util.ConvertToPacket(util.ConvertToByteBuff(req), 2));
+			Assert.Equal("alice", back.id.str);
+			Assert.Null(util.ConvertToPacket(new byte[15], 2));
+		}
+
+		[Fact]
+		public void CopyTakesValuesIntoOwnFields()
+		{
+			var a = new LoginPacket.PKS_CS_REQ_LOGIN();
+			a.id.str = "alice";
+			var b = new LoginPacket.PKS_CS_REQ_LOGIN();
+
+			b.Copy(a);
+			Assert.Equal("alice", b.id.str);
+			a.id.str = "bob";
+			Assert.Equal("alice", b.id.str);
+		}
+
+		[Fact]
+		public void VersionConversionOfLoginPackets()
+		{
+			var req = new LoginPacket.PKS_CS_REQ_LOGIN();
+			Assert.Same(req, util.UpConvertPacket(req));
+			Assert.Same(req, util.DownConvertPacket(req, Packet.PKS_PACKET.GetPacketStructureVersion()));
+
+			byte[] old = util.ConvertToRawByteBuff(req);
+			Util.IntToByteArr(0, old, 8);
+			Assert.Null(util.UpConvertPacket(util.ConvertToRawPacket(old)));
+		}
+
 		class AllFields : Packet.PKS_PACKET
 		{
 			public PBool b = new PBool();
