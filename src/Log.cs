@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using System.IO;
 using System.Threading;
@@ -52,7 +53,7 @@ namespace NetworkLibrary
 
         private static void MakeLogFile()
         {
-            string filename = DateTime.Now.ToString() + ".log";
+            string filename = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ".log";
             filename = filename.Replace(':', '_');
             m_file = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough);
             m_writer = new StreamWriter(m_file);

@@ -244,6 +244,8 @@ namespace NetworkLibrary.Server
 			return m_connection.SendPacket( packet, bDispose );
 		}
 
+		const string strFormat = "{0} [len:{1}] [sup:{2}] [sub:{3}] [ver:{4}] [err:{5}] [data:{6}]";
+
 		public void PrintPacketInfo( string msg, Packet.PKS_PACKET packet )
 		{
 			byte[] buff = PacketUtil.ConvertToByteBuff( packet );
@@ -255,9 +257,8 @@ namespace NetworkLibrary.Server
 			int version = packet.GetPacketVersion();
 			Int16 sErr	= packet.sError;
 
-			string strFormat = "{0} [len:{1}] [sup:{2}] [sub:{3}] [ver:{4}] [err:{5}] [data:{6}]";
-
 			string strTemp = string.Format( strFormat, msg, len, sup, sub, version, sErr, ConvertToHexString( buff ) );
+			Log.PrintLog( strTemp );
 		}
 
 		/// <summary>
@@ -288,6 +289,8 @@ namespace NetworkLibrary.Server
 			int sub = packet.GetSUB();
 			int version = packet.GetPacketVersion();
 			Int16 sErr	= packet.sError;
+
+			System.Diagnostics.Debug.WriteLine( string.Format( strFormat, msg, buff.Length - 2, sup, sub, version, sErr, ConvertToHexString( buff ) ) );
 		}
 	}
 }
