@@ -116,20 +116,6 @@ namespace NetworkLibrary
             byte[] remote = new byte[2];
 			m_packetSize = 0;
 			m_receivedSize = 0;
-            try
-            {
-                m_socket.BeginReceive(remote, 0, 2, SocketFlags.None,
-					new AsyncCallback(Receive), remote);
-            }
-            catch (SocketException)
-            {
-				DisconnectedEvent();
-			}
-            catch(ObjectDisposedException)
-            {
-				DisconnectedEvent();
-			}
-
             if (m_bUseEncrypt)
             {
 				if (m_client == null || m_bIsConnector)
@@ -153,6 +139,20 @@ namespace NetworkLibrary
 						DisconnectedEvent();
 					}
 				}
+			}
+
+            try
+            {
+                m_socket.BeginReceive(remote, 0, 2, SocketFlags.None,
+					new AsyncCallback(Receive), remote);
+            }
+            catch (SocketException)
+            {
+				DisconnectedEvent();
+			}
+            catch(ObjectDisposedException)
+            {
+				DisconnectedEvent();
 			}
         }
 
