@@ -115,6 +115,22 @@ namespace NetworkLibrary.Tests
 		}
 
 		[Fact]
+		public void BadKeyPacketClosesTheConnection()
+		{
+			var server = new TestServer(s => new Peer(s, false, true));
+			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			socket.Connect("127.0.0.1", server.Port);
+			Peer session = Take(server.sessions);
+
+			byte[] bad = new byte[2 + 496];
+			Util.ShortToByteArr(496, bad, 0);
+			socket.Send(bad);
+
+			Assert.True(session.disconnected.Wait(WAIT));
+			Assert.False(session.crypt.IsSet);
+		}
+
+		[Fact]
 		public void CryptForceOffTalksInTheClear()
 		{
 			Connection.CRYPT_FORCE_OFF = true;

@@ -59,9 +59,18 @@ namespace NetworkLibrary.Tests
 		}
 
 		[Fact]
-		public void ShortBufferGivesNull()
+		public void MalformedBytesGiveNull()
 		{
 			Assert.Null(util.ConvertToPacket(new byte[13]));
+
+			byte[] unknown = util.ConvertToRawByteBuff(new LoginPacket.PKS_CS_REQ_LOGIN());
+			Util.IntToByteArr(5, unknown, 0);
+			Assert.Null(util.ConvertToPacket(unknown));
+
+			// id의 길이가 음수
+			byte[] negative = util.ConvertToRawByteBuff(new LoginPacket.PKS_CS_REQ_LOGIN());
+			Util.ShortToByteArr(-2, negative, 14);
+			Assert.Null(util.ConvertToPacket(negative));
 		}
 
 		[Fact]
