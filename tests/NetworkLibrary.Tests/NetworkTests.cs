@@ -34,6 +34,15 @@ namespace NetworkLibrary.Tests
 
 			public int Port { get { return ((IPEndPoint)m_serverSocket.LocalEndPoint).Port; } }
 
+			// 플레이어 하나를 접속시키고 서버 쪽 세션을 받는다.
+			public Peer Join(bool useEncrypt, out Peer session)
+			{
+				var player = new Peer(Port);
+				player.Connect(useEncrypt);
+				session = Take(sessions);
+				return player;
+			}
+
 			public override Client InstantiateClient(Socket socket)
 			{
 				Peer session = make(socket);
@@ -101,9 +110,7 @@ namespace NetworkLibrary.Tests
 		public void LoginOverLoopback(bool useEncrypt)
 		{
 			var server = new TestServer(s => new Peer(s, false, useEncrypt));
-			var player = new Peer(server.Port);
-			player.Connect(useEncrypt);
-			Peer session = Take(server.sessions);
+			var player = server.Join(useEncrypt, out Peer session);
 
 			if (useEncrypt)
 			{
@@ -137,9 +144,7 @@ namespace NetworkLibrary.Tests
 			try
 			{
 				var server = new TestServer(s => new Peer(s, false, true));
-				var player = new Peer(server.Port);
-				player.Connect(true);
-				Peer session = Take(server.sessions);
+				var player = server.Join(true, out Peer session);
 
 				LoginExchange(player, session, "alice");
 				Assert.False(player.crypt.IsSet || session.crypt.IsSet);
@@ -154,9 +159,7 @@ namespace NetworkLibrary.Tests
 		public void RawPacketArrivesWithItsBytes()
 		{
 			var server = new TestServer(s => new Peer(s, true, false));
-			var player = new Peer(server.Port);
-			player.Connect(false);
-			Peer session = Take(server.sessions);
+			var player = server.Join(false, out Peer session);
 
 			byte[] raw = new LoginPacket().ConvertToRawByteBuff(Request("alice"));
 			Assert.True(player.pConnect.SendRawPacket(raw));
@@ -212,15 +215,11 @@ namespace NetworkLibrary.Tests
 		public void DisconnectAndZeroLengthDropThePeer()
 		{
 			var server = new TestServer(s => new Peer(s, false, false));
-			var player = new Peer(server.Port);
-			player.Connect(false);
-			Peer session = Take(server.sessions);
+			var player = server.Join(false, out Peer session);
 			player.Disconnect();
 			Assert.True(session.disconnected.Wait(WAIT));
 
-			player = new Peer(server.Port);
-			player.Connect(false);
-			session = Take(server.sessions);
+			player = server.Join(false, out session);
 			player.pConnect.SendTest();
 			Assert.True(session.disconnected.Wait(WAIT));
 			Assert.False(session.IsAlive());
@@ -231,12 +230,8 @@ namespace NetworkLibrary.Tests
 		{
 			DupleChecker.Initialize();
 			var server = new TestServer(s => new Peer(s, false, false));
-			var first = new Peer(server.Port);
-			first.Connect(false);
-			Peer firstSession = Take(server.sessions);
-			var second = new Peer(server.Port);
-			second.Connect(false);
-			Peer secondSession = Take(server.sessions);
+			var first = server.Join(false, out Peer firstSession);
+			server.Join(false, out Peer secondSession);
 
 			DupleChecker.AddClient("alice", firstSession);
 			DupleChecker.AddClient("alice", secondSession);
