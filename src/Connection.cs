@@ -482,7 +482,13 @@ namespace NetworkLibrary
 				{
 					try
 					{
-						received += m_socket.Receive(sizeArr, received, 2 - received, SocketFlags.None);
+						int read = m_socket.Receive(sizeArr, received, 2 - received, SocketFlags.None);
+						if (read == 0)
+						{
+							DisconnectedEvent();
+							return;
+						}
+						received += read;
 					}
 					catch (SocketException)
 					{
@@ -502,7 +508,13 @@ namespace NetworkLibrary
 				{
 					try
 					{
-						received += m_socket.Receive(sizeArr, received, packetSize - received, SocketFlags.None);
+						int read = m_socket.Receive(sizeArr, received, packetSize - received, SocketFlags.None);
+						if (read == 0)
+						{
+							DisconnectedEvent();
+							return;
+						}
+						received += read;
 					}
 					catch (SocketException)
 					{

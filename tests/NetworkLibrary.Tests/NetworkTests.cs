@@ -198,6 +198,27 @@ namespace NetworkLibrary.Tests
 		}
 
 		[Fact]
+		public void SendPacketSyncEndsWhenThePeerClosesMidPacket()
+		{
+			var server = new TestServer(s => new Peer(s, false, false));
+			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			socket.Connect("127.0.0.1", server.Port);
+			Peer session = Take(server.sessions);
+
+			// 길이의 첫 바이트만 보내고 끊는다.
+			session.pConnect.socket.Send(new byte[] { 5 });
+			session.Disconnect();
+			Assert.True(SpinWait.SpinUntil(() => socket.Available > 0, WAIT));
+
+			var closed = new ManualResetEventSlim();
+			var connection = new Connection(socket, new LoginPacket(), closed.Set, false, false, false);
+			var send = new Thread(() => connection.SendPacketSync(Request("alice"))) { IsBackground = true };
+			send.Start();
+			Assert.True(send.Join(WAIT));
+			Assert.True(closed.IsSet);
+		}
+
+		[Fact]
 		public void NullFromInstantiateClientClosesThatSocketOnly()
 		{
 			int accepted = 0;
