@@ -362,6 +362,10 @@ namespace NetworkLibrary
 									PostRecv();
 								}
 							}
+							else
+							{
+								PostRecv();
+							}
 						}
 						else
                         {

@@ -116,6 +116,11 @@ namespace NetworkLibrary.Tests
 			{
 				Assert.True(player.crypt.Wait(WAIT));
 				Assert.True(session.crypt.Wait(WAIT));
+
+				// 복호화되지 않는 패킷은 버려지고 수신은 이어진다.
+				byte[] bad = new byte[2 + 15];
+				Util.ShortToByteArr(15, bad, 0);
+				player.pConnect.socket.Send(bad);
 			}
 			LoginExchange(player, session, "alice");
 			LoginExchange(player, session, "앨리스");
