@@ -22,6 +22,9 @@ namespace NetworkLibrary
 
         public PKS_PACKET ConvertToRawPacket(byte[] buff)
         {
+            if (buff.Length < 14)
+            { return null; }
+
             int sup = Util.ByteArrToInt(buff, 0);
             int sub = Util.ByteArrToInt(buff, 4);
             int packetVersion = Util.ByteArrToInt(buff, 8);

@@ -167,6 +167,8 @@ namespace NetworkLibrary.Tests
 			var player = server.Join(false, out Peer session);
 
 			byte[] raw = new LoginPacket().ConvertToRawByteBuff(Request("alice"));
+			// 14바이트가 안 되는 raw 패킷은 버려진다.
+			Assert.True(player.pConnect.SendRawPacket(new byte[4]));
 			Assert.True(player.pConnect.SendRawPacket(raw));
 
 			Packet.PKS_PACKET got = Take(session.packets);
