@@ -59,7 +59,7 @@ namespace NetworkLibrary.Server
 			catch(SocketException ex)
 			{
 				Log.PrintError(ex.ToString());
-				return;
+				throw;
 			}
 			Log.PrintLog("Server Socket Initializing Success");
 		}

@@ -237,6 +237,9 @@ namespace NetworkLibrary.Tests
 			var player = new Peer(server.Port);
 			player.Connect(false);
 			LoginExchange(player, Take(server.sessions), "bob");
+
+			// 이미 쓰이는 포트에는 서버를 열 수 없다.
+			Assert.Throws<SocketException>(() => new Server.Server("127.0.0.1", server.Port, new LoginPacket(), 10));
 		}
 
 		[Fact]
