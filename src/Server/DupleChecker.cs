@@ -18,21 +18,22 @@ namespace NetworkLibrary.Server
 
         public static void AddClient(string id, Client client)
         {
-			Client prevClient;
-			clientDic.TryGetValue(id, out prevClient);
-			if (prevClient != null)
-            {
-				prevClient.Disconnect();
-				lock(closeClientList) 
-					closeClientList.Add(prevClient);
+			lock (clientDic)
+			{
+				Client prevClient;
+				clientDic.TryGetValue(id, out prevClient);
+				if (prevClient != null)
+				{
+					lock(closeClientList) 
+						closeClientList.Add(prevClient);
+					prevClient.Disconnect();
 
-				lock (clientDic)
 					clientDic[id] = client;
-			}
-			else
-            {
-				lock (clientDic) 
+				}
+				else
+				{
 					clientDic.Add(id, client);
+				}
 			}
 		}
 
@@ -41,21 +42,22 @@ namespace NetworkLibrary.Server
             if (id == null || id == "")
                 return;
 
-            if(clientDic.ContainsKey(id))
+            lock(clientDic)
             {
-                lock(clientDic)
+                if(clientDic.ContainsKey(id))
                     clientDic.Remove(id);
             }
         }
 
 		public static bool RemoveDupleClient(Client client)
 		{
-			if (closeClientList.Contains(client))
+			lock (closeClientList) 
 			{
-				lock (closeClientList) 
+				if (closeClientList.Contains(client))
+				{
 					closeClientList.Remove(client);
-
-				return true;
+					return true;
+				}
 			}
 
 			return false;

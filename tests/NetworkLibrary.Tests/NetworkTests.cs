@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using NetworkLibrary.Login;
 using NetworkLibrary.Server;
 using Xunit;
@@ -271,6 +272,34 @@ namespace NetworkLibrary.Tests
 			Assert.True(DupleChecker.RemoveDupleClient(firstSession));
 			Assert.False(DupleChecker.RemoveDupleClient(firstSession));
 			Assert.False(DupleChecker.RemoveDupleClient(secondSession));
+
+			// 같은 id가 두 스레드에서 동시에 들어오면 하나만 남고 다른 하나는 끊긴다.
+			var a = new Client[10000];
+			var b = new Client[10000];
+			for (int i = 0; i < a.Length; i++)
+			{
+				a[i] = new Client(new LoginPacket(), "127.0.0.1", 0, "");
+				b[i] = new Client(new LoginPacket(), "127.0.0.1", 0, "");
+			}
+			var start = new Barrier(2);
+			Action<Client[]> add = clients =>
+			{
+				try
+				{
+					for (int i = 0; i < clients.Length; i++)
+					{
+						start.SignalAndWait();
+						DupleChecker.AddClient("race" + i, clients[i]);
+					}
+				}
+				finally
+				{
+					start.RemoveParticipant();
+				}
+			};
+			Parallel.Invoke(() => add(a), () => add(b));
+			for (int i = 0; i < a.Length; i++)
+				Assert.True(DupleChecker.RemoveDupleClient(a[i]) != DupleChecker.RemoveDupleClient(b[i]));
 		}
 
 		[Fact]
