@@ -113,6 +113,9 @@ namespace NetworkLibrary
 
 		public void Listen()
         {
+			if (m_socket == null)
+				return;
+
             byte[] remote = new byte[2];
 			m_packetSize = 0;
 			m_receivedSize = 0;
@@ -537,7 +540,7 @@ namespace NetworkLibrary
 
         public Packet.PKS_PACKET GetPacketFromQueue()
         {
-			if (m_packetQueue.Count == 0)
+			if (m_packetQueue == null || m_packetQueue.Count == 0)
 				return null;
 
 			lock (m_packetQueue)

@@ -62,7 +62,8 @@ namespace NetworkLibrary.Server
 			}
 
 			PacketUtil = packetType;
-			m_connection.Listen();
+			if( m_connection != null )
+				m_connection.Listen();
 		}
 
 		// connector용
@@ -108,6 +109,7 @@ namespace NetworkLibrary.Server
 				{
 					SetInitializedCallBack( OnInitCryptCallBack );
 				}
+				m_connection.Listen();
 			}
 			catch(SocketException ex)
 			{
@@ -117,7 +119,6 @@ namespace NetworkLibrary.Server
 			{
 				Log.PrintError(ex.ToString());
 			}
-			m_connection.Listen();
 		}
 
 		public virtual void OnInitialized()

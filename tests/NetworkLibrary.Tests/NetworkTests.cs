@@ -248,6 +248,9 @@ namespace NetworkLibrary.Tests
 		{
 			var server = new TestServer(s => new Peer(s, false, false));
 			var player = server.Join(false, out Peer session);
+			// 연결을 만들지 못한 InitClient는 쓰던 연결을 그대로 둔다.
+			player.InitClient(null, false, false, false);
+			LoginExchange(player, session, "alice");
 			player.Disconnect();
 			Assert.True(session.disconnected.Wait(WAIT));
 
@@ -255,6 +258,11 @@ namespace NetworkLibrary.Tests
 			player.pConnect.SendTest();
 			Assert.True(session.disconnected.Wait(WAIT));
 			Assert.False(session.IsAlive());
+
+			// 접속되지 않은 소켓으로는 살아 있지 않은 클라이언트가 된다.
+			player = new Peer(server.Port);
+			player.InitClient(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp), false, false, false);
+			Assert.False(player.IsAlive());
 		}
 
 		[Fact]
