@@ -520,7 +520,7 @@ namespace NetworkLibrary.PacketType
         {
             PByteArray n = value as PByteArray;
 
-            this.bytes = (byte[])n.bytes.Clone();
+            this.bytes = (byte[])n.bytes?.Clone();
         }
     }
 
@@ -588,7 +588,7 @@ namespace NetworkLibrary.PacketType
         {
             PSByteArray n = value as PSByteArray;
 
-            this.sbytes = (sbyte[])n.sbytes.Clone();
+            this.sbytes = (sbyte[])n.sbytes?.Clone();
         }
     }
 

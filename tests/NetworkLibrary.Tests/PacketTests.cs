@@ -95,6 +95,12 @@ namespace NetworkLibrary.Tests
 			Assert.Equal("alice", b.id.str);
 			a.id.str = "bob";
 			Assert.Equal("alice", b.id.str);
+
+			// 비어 있는 바이트 배열도 복사된다.
+			var empty = new AllFields();
+			empty.Copy(new AllFields());
+			Assert.Null(empty.bytes.bytes);
+			Assert.Null(empty.sbytes.sbytes);
 		}
 
 		[Fact]
