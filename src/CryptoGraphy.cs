@@ -162,6 +162,7 @@ namespace NetworkLibrary
             if (m_rijndael[m_seedSnd % KEYCOUNT] == null)
                 return null;
 
+            byte[] plain = spacket;
             try
             {
                 // 앞의 offset 바이트를 제외한 나머지를 암호화하여 spacket에 저장한다.
@@ -174,6 +175,8 @@ namespace NetworkLibrary
 
             byte[] encPacket = new byte[spacket.Length + offset];
 
+            // 앞의 offset 바이트는 암호화하지 않은 그대로 둔다.
+            Array.Copy(plain, encPacket, offset);
             spacket.CopyTo(encPacket, offset);
 
             //////////////////////////////////////////////////////////////////////////

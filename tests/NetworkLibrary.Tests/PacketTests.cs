@@ -104,6 +104,21 @@ namespace NetworkLibrary.Tests
 		}
 
 		[Fact]
+		public void KeyExchangeAndEncryptWithAClearHeader()
+		{
+			var a = new CryptoGraphy();
+			var b = new CryptoGraphy();
+			byte[] fromA = a.MakeInitPacket();
+			byte[] fromB = b.MakeInitPacket();
+			Assert.True(a.Initialize(fromB) && b.Initialize(fromA));
+
+			byte[] plain = { 7, 9, 1, 2, 3 };
+			byte[] sent = a.Encrypt(plain, 2);
+			Assert.Equal(new byte[] { 7, 9 }, sent[..2]);
+			Assert.Equal(plain[2..], b.Decrypt(sent[2..]));
+		}
+
+		[Fact]
 		public void VersionConversionOfLoginPackets()
 		{
 			var req = new LoginPacket.PKS_CS_REQ_LOGIN();
