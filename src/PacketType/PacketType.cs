@@ -427,10 +427,8 @@ namespace NetworkLibrary.PacketType
         {
             if (buff.Length >= pointer + 2)
             {
-                int nLen = Util.ByteArrToShort(buff, pointer);
-
-                if (nLen < 0)
-                    throw new ArgumentOutOfRangeException("buff");
+                // 긴 문자열의 길이는 부호 없는 2바이트로 읽는다.
+                int nLen = (ushort)Util.ByteArrToShort(buff, pointer);
 
                 if (buff.Length >= pointer + 2 + nLen)
                     str = Util.UnicodeToString(buff, pointer + 2, nLen);

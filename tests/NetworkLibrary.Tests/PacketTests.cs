@@ -190,6 +190,12 @@ namespace NetworkLibrary.Tests
 			Assert.Equal(new sbyte[] { -1, 0, 127 }, back.sbytes.sbytes);
 			Assert.Equal(sent.guid.guid, back.guid.guid);
 			Assert.Equal(new[] { "a", "bc" }, Array.ConvertAll(back.names.array, s => s.str));
+
+			// 32767바이트가 넘는 긴 문자열 (패킷 분할용 raw 버퍼)
+			var packetUtil = new AllFieldsPacket();
+			sent.lstr.str = new string('가', 20000);
+			back = Assert.IsType<AllFields>(packetUtil.ConvertToPacket(packetUtil.ConvertToRawByteBuff(sent)));
+			Assert.Equal(sent.lstr.str, back.lstr.str);
 		}
 	}
 }
