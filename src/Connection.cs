@@ -508,6 +508,11 @@ namespace NetworkLibrary
 				}
 
 				int packetSize = Util.ByteArrToShort(sizeArr, 0);
+				if (packetSize < 0)
+				{
+					DisconnectedEvent();
+					return;
+				}
 				sizeArr = new byte[packetSize];
 
 				received = 0;
@@ -655,7 +660,7 @@ namespace NetworkLibrary
 						raw = m_cryptoGraphy.Encrypt(raw);
 						if(raw != null)
 						{
-							if (raw.Length - 2 <= short.MaxValue)
+							if (raw.Length <= short.MaxValue)
 							{
 								byte[] sizeArr = new byte[2];
 								Util.ShortToByteArr((short)raw.Length, sizeArr, 0);
@@ -667,7 +672,7 @@ namespace NetworkLibrary
 				}
 				else
 				{
-					if (raw.Length - 2 <= short.MaxValue)
+					if (raw.Length <= short.MaxValue)
 					{
 						byte[] sizeArr = new byte[2];
 						Util.ShortToByteArr((short)raw.Length, sizeArr, 0);
