@@ -78,11 +78,12 @@ namespace NetworkLibrary.Server
 				Client newClient = InstantiateClient(client);
 
 				// A null from an override rejects the player: the accepted socket is disconnected
-				// without reuse, and the accept chain still continues below.
+				// without reuse and closed, and the accept chain still continues below.
 				if (newClient == null)
 				{
 					// 접속 불가.
 					client.Disconnect(false);
+					client.Close();
 				}
 			}
 			catch (SocketException ex)
