@@ -44,6 +44,15 @@ namespace NetworkLibrary.Tests
 				return player;
 			}
 
+			// 맨 소켓 하나를 접속시키고 서버 쪽 세션을 받는다.
+			public Socket ConnectSocket(out Peer session)
+			{
+				Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				socket.Connect("127.0.0.1", Port);
+				session = Take(sessions);
+				return socket;
+			}
+
 			public override Client InstantiateClient(Socket socket)
 			{
 				Peer session = make(socket);
@@ -131,9 +140,7 @@ namespace NetworkLibrary.Tests
 		public void BadKeyPacketClosesTheConnection()
 		{
 			var server = new TestServer(s => new Peer(s, false, true));
-			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			socket.Connect("127.0.0.1", server.Port);
-			Peer session = Take(server.sessions);
+			Socket socket = server.ConnectSocket(out Peer session);
 
 			byte[] bad = new byte[2 + 496];
 			Util.ShortToByteArr(496, bad, 0);
@@ -183,9 +190,7 @@ namespace NetworkLibrary.Tests
 		public void QueueModeConnection(bool useEncrypt)
 		{
 			var server = new TestServer(s => new Peer(s, false, useEncrypt));
-			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			socket.Connect("127.0.0.1", server.Port);
-			Take(server.sessions);
+			Socket socket = server.ConnectSocket(out _);
 			// 서버의 키가 이미 와 있을 때 Listen한다.
 			Assert.True(!useEncrypt || SpinWait.SpinUntil(() => socket.Available > 0, WAIT));
 
@@ -209,9 +214,7 @@ namespace NetworkLibrary.Tests
 		public void SendPacketSyncEndsWhenThePeerClosesMidPacket()
 		{
 			var server = new TestServer(s => new Peer(s, false, false));
-			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			socket.Connect("127.0.0.1", server.Port);
-			Peer session = Take(server.sessions);
+			Socket socket = server.ConnectSocket(out Peer session);
 
 			// 길이의 첫 바이트만 보내고 끊는다.
 			session.pConnect.socket.Send(new byte[] { 5 });
