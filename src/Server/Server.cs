@@ -89,13 +89,13 @@ namespace NetworkLibrary.Server
 			catch (SocketException ex)
 			{// Boost에 비교하면 WSAECONNECTRESET을 격정하긴 해야함.
 				//상대측이 disconnect 해버리는 경우..
-				Log.PrintError("SocketException Error : " + ex.Message.ToString());
+				Log.PrintError("SocketException Error : " + ex.Message);
 			}
 			catch (ObjectDisposedException ex)
 			{
 				// 이 예외는 서버가 종료되기 때문에 ...  AcceptCallback 콜백에서 생성하는 에러임.
 				// 손산이 날리는 것이 아님으로 따로 체크하지 않음.
-				Log.PrintError("ObjectDisposedException Error (socket closed!!) : " + ex.Message.ToString());
+				Log.PrintError("ObjectDisposedException Error (socket closed!!) : " + ex.Message);
 				// Returning here ends this accept chain, which happens once the listening socket
 				// is closed; a SocketException, by contrast, is logged and the chain goes on.
 				return;
@@ -106,8 +106,7 @@ namespace NetworkLibrary.Server
 
 		public virtual Client InstantiateClient(Socket socket)
 		{
-			Client temp = new Client(socket, m_packetType, false, false, false);
-			return temp;
+			return new Client(socket, m_packetType, false, false, false);
 		}
 
 		public void AcceptClient()
