@@ -79,9 +79,7 @@ namespace NetworkLibrary
             // 리스트에는 키들의 전체 스트림이 들어있으며, 이것을 보내기 전 초기화 키로서 암호화해준다.
             ICryptoTransform encryptorNormal = m_rijndaelNormal.CreateEncryptor();
 
-            byte[] initStream = encryptorNormal.TransformFinalBlock(myKeyStream.ToArray(), 0, myKeyStream.Count);
-
-            return initStream;
+            return encryptorNormal.TransformFinalBlock(myKeyStream.ToArray(), 0, myKeyStream.Count);
         }
 
         public bool Initialize(byte[] initPacket)

@@ -127,8 +127,7 @@ namespace NetworkLibrary
                 }
 
                 // 구버전 패킷이다.
-                PKS_PACKET pk = lastestpkt.ConvertToNewVerPacket(oldverPK, oldverPK.GetPacketVersion());
-                return pk;
+                return lastestpkt.ConvertToNewVerPacket(oldverPK, oldverPK.GetPacketVersion());
             }
             return oldverPK;
         }
@@ -144,8 +143,7 @@ namespace NetworkLibrary
                 }
 
                 // 변경전 패킷으로 내린다.
-                PKS_PACKET pk = newverPK.ConvertToOldVerPacket(targetVersion);
-                return pk;
+                return newverPK.ConvertToOldVerPacket(targetVersion);
             }
 
             return newverPK;
