@@ -258,8 +258,7 @@ namespace NetworkLibrary.Server
 			int version = packet.GetPacketVersion();
 			Int16 sErr	= packet.sError;
 
-			string strTemp = string.Format( strFormat, msg, len, sup, sub, version, sErr, ConvertToHexString( buff ) );
-			Log.PrintLog( strTemp );
+			Log.PrintLog( string.Format( strFormat, msg, len, sup, sub, version, sErr, ConvertToHexString( buff ) ) );
 		}
 
 		/// <summary>
@@ -277,9 +276,7 @@ namespace NetworkLibrary.Server
 					)
 				);
 			}
-			return string.Format( "{0}"
-								  , sb.ToString()
-				);
+			return sb.ToString();
 		} 
 
 		public void OutputDebugPacket( string msg, Packet.PKS_PACKET packet )
