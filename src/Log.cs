@@ -38,7 +38,7 @@ namespace NetworkLibrary
                 m_writer.WriteLine(strOutput);
 
                 // 로그파일의 사이즈가 2MB가 되면 파일을 갈아엎는다.
-                if (m_file.Length >= (long)1024 * (long)1024 * (long)2)
+                if (m_file.Length >= 1024 * 1024 * 2)
                 {
                     SaveLogFile();
                     MakeLogFile();
@@ -62,7 +62,7 @@ namespace NetworkLibrary
 
         private static void SaveLogFile()
         {
-            if (m_file != null && m_writer != null && m_file.Length >= (long)1024 * (long)1024 * (long)2)
+            if (m_file != null && m_writer != null && m_file.Length >= 1024 * 1024 * 2)
             {
                 m_writer.Flush();
                 m_file.Flush();
