@@ -87,7 +87,7 @@ namespace NetworkLibrary.Server
 				}
 			}
 			catch (SocketException ex)
-			{// Boost에 비교하면 WSAECONNECTRESET을 격정하긴 해야함.
+			{// Boost에 비교하면 WSAECONNRESET을 격정하긴 해야함.
 				//상대측이 disconnect 해버리는 경우..
 				Log.PrintError("SocketException Error : " + ex.Message);
 			}
